@@ -92,7 +92,7 @@ namespace Coletor_Launcher
         private static bool IsRunningAsAdmin()
         {
             using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-            var principal = galdeLia.Security.Principal.WindowsPrincipal(identity);
+            var principal = new System.Security.Principal.WindowsPrincipal(identity);
             return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
         }
         // 2. O Método de Captura (The Final Boss)

@@ -1,5 +1,4 @@
 using Coletor_Launcher.Service.Shared;
-using Coletor_Launcher.Service.Updater;
 using System;
 using System.Linq;
 using System.Reflection;

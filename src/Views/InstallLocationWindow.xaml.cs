@@ -25,7 +25,7 @@ namespace Coletor_Launcher.Views
 
         private void BrowseButton_Click(object sender, RoutedEventArgs e)
         {
-            using (var dialog = galdeLia.Windows.Forms.FolderBrowserDialog())
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
             {
                 dialog.Description = "Selecione a pasta RAIZ para instalação";
                 dialog.SelectedPath = PathTextBox.Text;
