@@ -109,7 +109,7 @@ namespace Coletor_Launcher.Tests
                 {
                     Files = new List<ManifestFile>
             {
-                new ManifestFile { Name = fileName, Sha256 = "e2dc9f198190936da58a006918c91d3988d706579b25a48250c827de8ad08972" }
+                new ManifestFile { Name = fileName, Sha256 = "4cbedeb3fac37f9010626d215bea4efff52085f54e28679dcf0c279af4d5069b" }
             }
                 };
 

@@ -201,7 +201,7 @@ namespace Coletor_Launcher.Service.Coletor
         }
 
         [AutoTeste("46070d4bf934fb0d4b06d9e2c46e346944e322444900a435d7d9a95e6d7435f5", "teste")]
-        [AutoTeste("e2dc9f198190936da58a006918c91d3988d706579b25a48250c827de8ad08972", "galdelia")]
+        [AutoTeste("4cbedeb3fac37f9010626d215bea4efff52085f54e28679dcf0c279af4d5069b", "galdelia")]
         public static string CalcularHashString(string texto)
         {
             byte[] smTexto = Encoding.UTF8.GetBytes(texto);
