@@ -149,7 +149,7 @@ namespace Coletor_Launcher.Service.Coletor
 
                             // SEGURANÇA: Bloqueior de Path Traversal (Zip Slip)
                             // Garante que o arquivo extraído sempre esteja DENTRO da pasta de destino.
-                            if (!destPath.StartsWith(Path.GetFullPath(pastaDestino), StringComparison.OrdinalIgnoreCase))
+                            if (!destPath.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(pastaDestino)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                             {
                                 continue; 
                             }
