@@ -475,6 +475,14 @@ namespace Coletor_Launcher
                 rpoConfig = rpoWindow.Rpo;
             }
 
+            // 3b. Configuração do TEF (Servidor ou Cliente)
+            var tefWindow = new Views.TefConfigWindow();
+            if (tefWindow.ShowDialog() != true)
+            {
+                Application.Current.Shutdown();
+                return;
+            }
+
             // 4. Mostra a janela principal e começa o trabalho pesado
             this.Show();
             Narrar("Instalação", rpoMagicoDetectado ? "Montando ambiente customizado..." : "Preparando ambiente limpo...");
@@ -511,7 +519,7 @@ namespace Coletor_Launcher
 
                 // 1. Cria config.ini com o RPO (Seja ele mágico ou da janela)
                 string configIni = Path.Combine(_paths.PastaApp, "config.ini");
-                await File.WriteAllTextAsync(configIni, $"[Config]\nRPO={rpoConfig}");
+                await File.WriteAllTextAsync(configIni, $"[Config]\nRPO={rpoConfig}\nHostnameMaster={tefWindow.HostnameMaster}");
 
                 // 2. Salva a versão local
                 await File.WriteAllTextAsync(_paths.ArquivoVersaoLocal, infoVersao.Version);
