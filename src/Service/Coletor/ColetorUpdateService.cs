@@ -45,7 +45,7 @@ namespace Coletor_Launcher.Service.Coletor
             LauncherLogger.Log($"[Coletor] Master: {masterUrl}");
             
             string jsonMaster = await _httpClient.GetStringAsync(masterUrl);
-            var master = JsonSerializer.Deserialize<MasterVersionInfo>(jsonMaster);
+            var master = JsonSerializer.Deserialize<MasterVersionInfo>(jsonMaster, _jsonOptions);
             
             if (string.IsNullOrWhiteSpace(master?.CurrentFolder)) throw new Exception("Master inválido");
 
@@ -55,7 +55,7 @@ namespace Coletor_Launcher.Service.Coletor
             LauncherLogger.Log($"[Coletor] Detalhes: {versionUrl}");
 
             string jsonVersion = await _httpClient.GetStringAsync(versionUrl);
-            var info = JsonSerializer.Deserialize<VersionInfo>(jsonVersion);
+            var info = JsonSerializer.Deserialize<VersionInfo>(jsonVersion, _jsonOptions);
             
             if (info == null) throw new Exception("Detalhes da versão inválidos");
             
