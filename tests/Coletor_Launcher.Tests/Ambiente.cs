@@ -45,7 +45,6 @@ namespace Coletor_Launcher.Tests
             UrlConfigColetor = BaseUrl + "updates/ColetorVersions/configs/ColetorConfig.json",
             UrlUpdateColetor = BaseUrl + "updates/ColetorVersions/",
             UrlUpdateLauncher = BaseUrl + "updates/ColetorLaucherVersions/",
-            UrlUpdateUpdater = BaseUrl + "updates/ColetorLauncherUpdaterVersions/",
         };
 
         // A configuração do próprio Launcher aponta para o stand-in.

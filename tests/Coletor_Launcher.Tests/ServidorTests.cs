@@ -115,9 +115,9 @@ namespace Coletor_Launcher.Tests
         }
 
         // Job 10
-        private string ServirManifesto(string exe)
+        private string ServirManifesto(string app)
         {
-            File.WriteAllText(Path.Combine(exe, "config.ini"), "RPO=local");
+            File.WriteAllText(Path.Combine(app, "config.ini"), "RPO=local");
             return _servidor.Servir(PastaColetor + "2026_1_0_0/manifest.json", new ColetorFileManifest
             {
                 Files =
