@@ -1,12 +1,16 @@
 // STAND-IN do servidor de atualizações (update host) do Launcher: não é o servidor real.
 // Serve por HTTP, em 127.0.0.1 e na porta dada, os arquivos de uma pasta (GET). A query string que o
 // Launcher acrescenta (?c=..., ts=...&sig=...) é ignorada; arquivo ausente responde 404.
-// Uso: dotnet run --project stubs/UpdateServer -- <pasta> <porta>
+// Ao iniciar, grava em cada pasta de Launcher dada um ns_config.bin que aponta o Launcher para este stand-in.
+// Uso: dotnet run --project stubs/UpdateServer -- <pasta> <porta> [<pasta do Launcher> ...]
 using System;
 using System.IO;
 using System.Net;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Coletor_Launcher.Models;
+using Coletor_Launcher.Service.Coletor;
 
 namespace UpdateServer
 {
@@ -51,10 +55,31 @@ namespace UpdateServer
 
         public void Dispose() => _listener.Close();
 
+        // O cache do próprio Launcher (lido pelo ConfigService), com os caminhos do seu fallback sob este stand-in.
+        public static void ApontarLauncher(string pastaLauncher, int porta)
+        {
+            string baseUrl = $"http://127.0.0.1:{porta}/updates/";
+            var manifesto = new LauncherManifest
+            {
+                Ambiente = $"Stand-in 127.0.0.1:{porta}",
+                UrlConfigColetor = baseUrl + "ColetorVersions/configs/ColetorConfig.json",
+                UrlUpdateColetor = baseUrl + "ColetorVersions/",
+                UrlUpdateLauncher = baseUrl + "ColetorLaucherVersions/",
+                UrlUpdateUpdater = baseUrl + "ColetorLauncherUpdaterVersions/",
+            };
+            File.WriteAllBytes(Path.Combine(pastaLauncher, "ns_config.bin"), ColetorLegacyCrypto.EncryptForColetor(JsonSerializer.Serialize(manifesto)));
+        }
+
         public static void Main(string[] args)
         {
-            using var host = new UpdateServerHost(args[0], int.Parse(args[1]));
-            Console.WriteLine($"Servindo {args[0]} em http://127.0.0.1:{args[1]}/ (Ctrl+C encerra)");
+            int porta = int.Parse(args[1]);
+            using var host = new UpdateServerHost(args[0], porta);
+            foreach (string pastaLauncher in args[2..])
+            {
+                ApontarLauncher(pastaLauncher, porta);
+                Console.WriteLine($"ns_config.bin gravado em {pastaLauncher}");
+            }
+            Console.WriteLine($"Servindo {args[0]} em http://127.0.0.1:{porta}/ (Ctrl+C encerra)");
             Thread.Sleep(Timeout.Infinite);
         }
     }

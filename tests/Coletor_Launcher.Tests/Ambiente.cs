@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using Coletor_Launcher.Models;
 using Coletor_Launcher.Service.Coletor;
 using Coletor_Launcher.Service.Shared;
 using UpdateServer;
@@ -26,29 +25,26 @@ namespace Coletor_Launcher.Tests
 
         public string Raiz { get; } = Pasta.Nova();
         public string BaseUrl { get; }
+        private readonly int _porta;
         private readonly UpdateServerHost _host;
 
         public ServidorDeTeste()
         {
             var livre = new TcpListener(IPAddress.Loopback, 0);
             livre.Start();
-            int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+            _porta = ((IPEndPoint)livre.LocalEndpoint).Port;
             livre.Stop();
 
-            BaseUrl = $"http://127.0.0.1:{porta}/";
-            _host = new UpdateServerHost(Raiz, porta);
+            BaseUrl = $"http://127.0.0.1:{_porta}/";
+            _host = new UpdateServerHost(Raiz, _porta);
         }
 
-        public LauncherManifest Manifesto => new LauncherManifest
-        {
-            Ambiente = "Teste",
-            UrlConfigColetor = BaseUrl + "updates/ColetorVersions/configs/ColetorConfig.json",
-            UrlUpdateColetor = BaseUrl + "updates/ColetorVersions/",
-            UrlUpdateLauncher = BaseUrl + "updates/ColetorLaucherVersions/",
-        };
-
         // A configuração do próprio Launcher aponta para o stand-in.
-        public void ApontarLauncher() => GravarCache(JsonSerializer.Serialize(Manifesto));
+        public void ApontarLauncher()
+        {
+            UpdateServerHost.ApontarLauncher(AppDomain.CurrentDomain.BaseDirectory, _porta);
+            ConfigService.Reload();
+        }
 
         public static void GravarCache(string json)
         {
