@@ -113,6 +113,11 @@ namespace Coletor_Launcher.Tests
 
             Assert.Equal("novo", File.ReadAllText(NaApp("Coletor_Galdelia.exe")));
             Assert.Equal("dll", File.ReadAllText(NaApp("Plugins/tef.dll")));
+
+            // Um arquivo travado não pode terminar como instalação concluída.
+            File.WriteAllBytes(zip, Pasta.Zip(new() { ["Coletor_Galdelia.exe"] = "outro" }));
+            using (File.Open(NaApp("Coletor_Galdelia.exe"), FileMode.Open, FileAccess.Read, FileShare.None))
+                await Assert.ThrowsAnyAsync<IOException>(() => new ColetorUpdateService().InstalarUpdateComPreservacaoAsync(zip, _app));
         }
 
         [Fact]

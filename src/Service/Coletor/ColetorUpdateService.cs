@@ -191,8 +191,9 @@ namespace Coletor_Launcher.Service.Coletor
                             }
                             catch (Exception ex)
                             {
-                                // Se o arquivo estiver travado (ex: log aberto em outra janela), ignora erro e segue
+                                // Se o arquivo estiver travado, registra e interrompe: a instalação não pode ser dada como concluída
                                 LauncherLogger.Log($"[ERRO EXTRAÇÃO] Falha ao extrair {entry.Name}: {ex.Message}");
+                                throw;
                             }
                         }
                     }

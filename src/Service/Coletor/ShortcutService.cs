@@ -67,7 +67,7 @@ namespace Coletor_Launcher.Service.Coletor
                         string cmdArgs = $"/c timeout /t 2 /nobreak > NUL & rmdir /s /q \"{caminhoRaizApp}\" & reg delete \"HKCU\\{keyPath}\" /f & del /q /f \"{desktopLink}\" & del /q /f \"{startMenuLink}\"";
 
                         // LIGAÇÃO COM A TELA DO WINDOWS (NATIVA VIA POWERSHELL):
-                        string uninstallCmd = $"powershell.exe -NoProfile -WindowStyle Hidden -Command \"Start-Process cmd.exe -ArgumentList '{cmdArgs.Replace("'", "''")}' -Verb RunAs -WindowStyle Hidden\"";
+                        string uninstallCmd = $"powershell.exe -NoProfile -WindowStyle Hidden -Command \"Start-Process cmd.exe -ArgumentList '{cmdArgs.Replace("'", "''").Replace("\"", "\\\"")}' -Verb RunAs -WindowStyle Hidden\"";
 
                         key.SetValue("UninstallString", uninstallCmd);
                         key.SetValue("NoModify", 1);
