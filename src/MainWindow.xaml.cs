@@ -23,7 +23,7 @@ namespace Coletor_Launcher
     {
         // --- SERVIÇOS E ESTADO ---
         private UpdateService _launcherUpdateService;
-        private ColetorUpdateService _ColetorUpdateService;
+        private ColetorUpdateService _coletorUpdateService;
         private CancellationTokenSource _ctsDownload;
         private AppPaths _paths;
 
@@ -105,7 +105,7 @@ namespace Coletor_Launcher
                 }
                 // ------------------------
 
-                _ColetorUpdateService = new ColetorUpdateService();
+                _coletorUpdateService = new ColetorUpdateService();
 
                 // Títulos baseados no Manifesto
                 string ambiente = _launcherUpdateService.CurrentManifest?.Ambiente ?? "Desconhecido";
@@ -189,9 +189,9 @@ namespace Coletor_Launcher
             try
             {
                 // Tenta buscar o manifesto do Coletor na Nuvem
-                if (_ColetorUpdateService != null)
+                if (_coletorUpdateService != null)
                 {
-                    infoVersaoRemota = await _ColetorUpdateService.ObterInformacoesVersaoAsync();
+                    infoVersaoRemota = await _coletorUpdateService.ObterInformacoesVersaoAsync();
                 }
             }
             catch (Exception ex)
@@ -256,11 +256,11 @@ namespace Coletor_Launcher
 
                 try
                 {
-                    if (_ColetorUpdateService == null || _launcherUpdateService == null)
+                    if (_coletorUpdateService == null || _launcherUpdateService == null)
                         throw new Exception("Serviços não iniciados.");
 
                     // Download
-                    string zip = await _ColetorUpdateService.DownloadUpdateAsync(
+                    string zip = await _coletorUpdateService.DownloadUpdateAsync(
                         info.Url,
                         info.Checksum,
                         progress,
@@ -270,7 +270,7 @@ namespace Coletor_Launcher
                     Narrar("Instalação", "Aplicando arquivos...");
                     BtnPular.Visibility = Visibility.Hidden;
 
-                    await _ColetorUpdateService.InstalarUpdateComPreservacaoAsync(zip, _paths.PastaApp);
+                    await _coletorUpdateService.InstalarUpdateComPreservacaoAsync(zip, _paths.PastaApp);
 
                     // --- REGISTRO DE VERSÃO CORRIGIDO ---
 
@@ -501,18 +501,18 @@ namespace Coletor_Launcher
                 Narrar("Download", "Obtendo a versão mais recente...");
 
                 // Busca a versão
-                if (_ColetorUpdateService == null) throw new Exception("Serviço de Coletor não iniciado.");
-                var infoVersao = await _ColetorUpdateService.ObterInformacoesVersaoAsync();
+                if (_coletorUpdateService == null) throw new Exception("Serviço de Coletor não iniciado.");
+                var infoVersao = await _coletorUpdateService.ObterInformacoesVersaoAsync();
 
                 // Download
                 _ctsDownload = new CancellationTokenSource();
                 var progress = new Progress<double>(p => AtualizarInterface("Baixando Sistema", $"Download em andamento... {p:F0}%", false, p));
 
-                string caminhoZip = await _ColetorUpdateService.DownloadUpdateAsync(infoVersao.Url, infoVersao.Checksum, progress, _ctsDownload.Token);
+                string caminhoZip = await _coletorUpdateService.DownloadUpdateAsync(infoVersao.Url, infoVersao.Checksum, progress, _ctsDownload.Token);
 
                 // Instalação
                 Narrar("Configurando", "Descompactando arquivos...");
-                await _ColetorUpdateService.InstalarUpdateComPreservacaoAsync(caminhoZip, _paths.PastaApp);
+                await _coletorUpdateService.InstalarUpdateComPreservacaoAsync(caminhoZip, _paths.PastaApp);
 
                 // Copia o Launcher para a pasta interna (para atualizações futuras)
                 File.Copy(Environment.ProcessPath, Path.Combine(_paths.PastaLauncher, "Coletor_Launcher.exe"), true);

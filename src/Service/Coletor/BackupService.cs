@@ -11,11 +11,11 @@ namespace Coletor_Launcher.Service.Coletor
         private const int MaxDbBackupsToKeep = 7; 
         private const int MaxConfigBackupsToKeep = 2; // Config muda pouco, mantemos menos
 
-        public static void ExecuteBackup(string ColetorDirectory)
+        public static void ExecuteBackup(string coletorDirectory)
         {
-            string dbPath = Path.Combine(ColetorDirectory, "Coletor_database.db");
-            string configPath = Path.Combine(ColetorDirectory, "config.ini");
-            string backupFolderPath = Path.Combine(ColetorDirectory, "Backups");
+            string dbPath = Path.Combine(coletorDirectory, "Coletor_database.db");
+            string configPath = Path.Combine(coletorDirectory, "config.ini");
+            string backupFolderPath = Path.Combine(coletorDirectory, "Backups");
 
             try
             {

@@ -205,9 +205,9 @@ namespace Coletor_Launcher.Service.Coletor
         [AutoTeste("4cbedeb3fac37f9010626d215bea4efff52085f54e28679dcf0c279af4d5069b", "galdelia")]
         public static string CalcularHashString(string texto)
         {
-            byte[] smTexto = Encoding.UTF8.GetBytes(texto);
-            byte[] smHash = SHA256.HashData(smTexto);
-            return Convert.ToHexString(smHash).ToLowerInvariant();
+            byte[] bytesTexto = Encoding.UTF8.GetBytes(texto);
+            byte[] hash = SHA256.HashData(bytesTexto);
+            return Convert.ToHexString(hash).ToLowerInvariant();
         }
 
         public static async Task<string> CalcularHashArquivoAsync(string path)

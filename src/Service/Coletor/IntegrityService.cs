@@ -18,7 +18,7 @@ namespace Coletor_Launcher.Service.Coletor
         // Arquivos que DEVEM ser ignorados
         private static readonly string[] _arquivosIgnoradosIntegridade = { "CliSiTef.ini", "ns_config.bin", "config.ini", "Coletor_database.db" };
 
-        public static async Task<IntegrityCheckResult> VerifyColetorIntegrity(string ColetorDirectory, string manifestUrl)
+        public static async Task<IntegrityCheckResult> VerifyColetorIntegrity(string coletorDirectory, string manifestUrl)
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("--- INICIANDO VERIFICAÇÃO ---");
@@ -33,7 +33,7 @@ namespace Coletor_Launcher.Service.Coletor
 
                 // 2. Validar Arquivos
                 sb.AppendLine("2. Verificando arquivos...");
-                var validation = await ValidarArquivosPeloManifestoAsync(ColetorDirectory, manifest);
+                var validation = await ValidarArquivosPeloManifestoAsync(coletorDirectory, manifest);
 
                 // Pegamos o relatório detalhado da validação e juntamos com o log geral
                 sb.Append(validation.Report);
