@@ -545,18 +545,17 @@ namespace Coletor_Launcher
 
                 // --- FIM DA INSTALAÇÃO: AUTO-EXCLUSÃO DO INSTALADOR ---
 
-                string exeFinal = Path.Combine(_paths.PastaLauncher, "Coletor_Launcher.exe"); // O que vai ficar
                 string exeAtual = Environment.ProcessPath; // Quem sou eu (instalador)
 
                 // 1. Sobe o Launcher oficial na pasta installed
-                Process.Start(new ProcessStartInfo(Path.Combine(_paths.PastaLauncher, "Coletor_Launcher.exe"))
+                Process.Start(new ProcessStartInfo(exePath)
                 {
                     WorkingDirectory = _paths.PastaLauncher,
                     UseShellExecute = true
                 });
 
                 // 2. Se estiver rodando de um local diferente do final, deleta a si mesmo
-                if (!exeAtual.Equals(exeFinal, StringComparison.OrdinalIgnoreCase))
+                if (!exeAtual.Equals(exePath, StringComparison.OrdinalIgnoreCase))
                 {
                     Narrar("Limpeza", "Aguardando o instalador finalizar para auto-remoção...");
 

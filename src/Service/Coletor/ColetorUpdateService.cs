@@ -32,8 +32,7 @@ namespace Coletor_Launcher.Service.Coletor
             }
 
             // Pega a URL base do manifesto atual
-            var manifest = ConfigService.Current; 
-            _urlBaseDireta = manifest.UrlUpdateColetor;
+            _urlBaseDireta = ConfigService.Current.UrlUpdateColetor;
 
             LauncherLogger.Log("[ColetorUpdateService] URL Base Direta: " + _urlBaseDireta);
         }

@@ -47,9 +47,7 @@ namespace Coletor_Launcher.Service.Coletor
         }
         public static async Task<ColetorFileManifest> BaixarManifestoAsync(string url)
         {
-            string fullUrl = url;
-
-            string json = await _httpClient.GetStringAsync(fullUrl);
+            string json = await _httpClient.GetStringAsync(url);
 
             var options = new JsonSerializerOptions
             {

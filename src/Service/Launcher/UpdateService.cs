@@ -126,7 +126,6 @@ namespace Coletor_Launcher.Service.Launcher
                 var (sandboxUpdaterExe, sandboxWorkingDir) = await PrepareUpdaterSandbox();
                 
                 int currentPid = Environment.ProcessId;
-                string myMutex = "Global\\Coletor_galdelia_Launcher_Mutex";
 
                 string arquivosProtegidos = "config.ini|Coletor_database.db|ns_config.bin|.installed";
 
@@ -134,7 +133,7 @@ namespace Coletor_Launcher.Service.Launcher
                               $"--zip-path=\"{caminhoZipBaixado}\" " +
                               $"--target-dir=\"{targetDir}\" " +
                               $"--exe-name=\"{targetExeName}\" " + 
-                              $"--mutex=\"{myMutex}\" " +
+                              $"--mutex=\"{App.LauncherMutexName}\" " +
                               $"--preserve=\"{arquivosProtegidos}\"";
 
                 LauncherLogger.Log("[UpdateService] Iniciando Updater...");
