@@ -74,7 +74,7 @@ namespace Coletor_Launcher
                 Narrar("Configuração", "Lendo manifesto do Launcher...");
                 ConfigService.LoadConfiguration();
 
-                // --- TESTE DE INJEÇÃO ---
+                // --- INJEÇÃO DE ROTAS ---
                 Narrar("Gatekeeper de Rotas", "Iniciando interceptação de rotas...");
 
                 var syncService = new ConfigSyncService();
@@ -272,7 +272,7 @@ namespace Coletor_Launcher
 
                     await _coletorUpdateService.InstalarUpdateComPreservacaoAsync(zip, _paths.PastaApp);
 
-                    // --- REGISTRO DE VERSÃO CORRIGIDO ---
+                    // --- REGISTRO DE VERSÃO ---
 
                     // 1. Salva no Arquivo Texto
                     await File.WriteAllTextAsync(_paths.ArquivoVersaoLocal, info.Version);
@@ -280,11 +280,11 @@ namespace Coletor_Launcher
                     // Limpeza do Zip
                     try { File.Delete(zip); } catch { }
 
-                    // 2. Registro no Windows (Agora usando o _paths correto)
+                    // 2. Registro no Windows
                     Narrar("Concluído", "Sistema atualizado com sucesso!");
                     string exeLauncher = Path.Combine(_paths.PastaLauncher, "Coletor_Launcher.exe");
 
-                    // CORREÇÃO: Agora passamos _paths.RaizInstalacao e info.Version
+                    // Passamos _paths.RaizInstalacao e info.Version
                     // Isso vai fazer o caminho aparecer direitinho no Regedit
                     ShortcutService.RegistrarDesinstaladorNoWindows(
                         NomeApp,
@@ -335,7 +335,7 @@ namespace Coletor_Launcher
             if (File.Exists(_paths.ExecutavelColetor))
             {
                 // ============================================================
-                // 0. INJEÇÃO DE ROTAS (O PASSO QUE FALTAVA)
+                // 0. INJEÇÃO DE ROTAS
                 // ============================================================
                 try
                 {

@@ -23,7 +23,7 @@ namespace Coletor_Launcher.Tests
     public class IntegrityTests
     {
         // --------------------------------------------------------
-        // TESTES DE CONFIGURAÇÃO (attrib.txt)
+        // TESTES DE CONFIGURAÇÃO (config.ini)
         // --------------------------------------------------------
 
         [AutoTeste(true)]

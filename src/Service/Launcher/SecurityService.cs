@@ -7,7 +7,7 @@ namespace Coletor_Launcher.Service.Launcher
 {
     public static class SecurityService
     {
-        // ✅ LEITURA: Descriptografa o config.ini (Agora com Try/Catch para ver o erro na tela)
+        // ✅ LEITURA: Descriptografa o config.ini (com Try/Catch para ver o erro na tela)
         public static string? DecryptConfig(string filePath)
         {
             if (!File.Exists(filePath)) return null;
