@@ -104,7 +104,6 @@ namespace Coletor_Launcher.Tests
         [Fact]
         public async Task Instalacao_ExtraiOPacoteSobreAVersaoAnterior()
         {
-            Directory.CreateDirectory(_app);
             File.WriteAllText(NaApp("Coletor_Galdelia.exe"), "velho");
             string zip = Path.Combine(_raiz, "pacote.zip");
             File.WriteAllBytes(zip, Pasta.Zip(new() { ["Coletor_Galdelia.exe"] = "novo", ["Plugins/tef.dll"] = "dll" }));
